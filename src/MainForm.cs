@@ -1195,12 +1195,12 @@ namespace EthernetConfigTool
                     string[] lines = System.IO.File.ReadAllLines(profileFile, Encoding.UTF8);
                     foreach (string line in lines)
                     {
-                        string t = line.Trim();
-                        if (t.Length == 0) continue;
+                        if (line.Trim().Length == 0) continue;
                         // File format: one profile per line, with six tab-separated fields (name,
-                        // IP, mask, gateway, DNS 1, DNS 2). Lines with fewer than six fields after
-                        // trimming are skipped. Extra fields are ignored.
-                        string[] parts = t.Split('\t');
+                        // IP, mask, gateway, DNS 1, DNS 2). The line is split untrimmed, so the
+                        // trailing tabs of empty fields still count. Blank lines and lines with
+                        // fewer than six fields are skipped. Extra fields are ignored.
+                        string[] parts = line.Split('\t');
                         if (parts.Length < 6) continue;
                         ProfileEntry p = new ProfileEntry();
                         p.Name = parts[0];
