@@ -36,6 +36,12 @@ namespace NetshStandIn
                 Console.WriteLine("Element not found.");
                 return 1;
             }
+            if (cmd == "interface ipv4 delete route" || cmd == "interface set interface")
+            {
+                // Answered only: routes and the interface itself stay as they are.
+                Console.WriteLine("Ok.");
+                return 0;
+            }
             string source = Get(opt, "source").ToLowerInvariant();
             using (RegistryKey k = Registry.LocalMachine.CreateSubKey(
                 @"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters\Interfaces\" + name))
@@ -68,10 +74,6 @@ namespace NetshStandIn
                         if (add.Length == 0) return Incorrect();
                         string cur = Convert.ToString(k.GetValue("NameServer", ""));
                         k.SetValue("NameServer", cur.Length > 0 ? cur + "," + add : add);
-                        break;
-                    default:
-                        // "delete route" and "set interface" are answered only: routes and the
-                        // interface itself stay as they are.
                         break;
                 }
             }
