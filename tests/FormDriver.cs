@@ -17,17 +17,15 @@ namespace EthernetConfigTool.Tests
     {
         private const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
 
-        internal static readonly string StubsDir;
-
         static FormDriver()
         {
             // This runs before the first registry use of the process: MainForm and the netsh
             // stand-in then share a registry in a temporary folder, and stubs/ is on PATH.
             string dir = AppDomain.CurrentDomain.BaseDirectory;
             while (!Directory.Exists(Path.Combine(dir, "stubs"))) dir = Path.GetDirectoryName(dir.TrimEnd(Path.DirectorySeparatorChar));
-            StubsDir = Path.Combine(dir, "stubs");
+            string stubs = Path.Combine(dir, "stubs");
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Path.GetTempPath(), "ect-registry-" + Guid.NewGuid().ToString("N")));
-            Environment.SetEnvironmentVariable("PATH", StubsDir + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+            Environment.SetEnvironmentVariable("PATH", stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
         }
 
         internal readonly MainForm Form;
