@@ -1149,15 +1149,17 @@ namespace EthernetConfigTool
             }
             btnPing.Enabled = false;
             lblPingResult.Text = "Ping atılıyor: " + host + " ...";
+            Ping p = null;
             try
             {
-                Ping p = new Ping();
+                p = new Ping();
                 p.PingCompleted += OnPingCompleted;
                 // The timeout is 4000 ms. The host string is passed as the user token.
                 p.SendAsync(host, 4000, host);
             }
             catch (Exception ex)
             {
+                if (p != null) p.Dispose();
                 btnPing.Enabled = true;
                 lblPingResult.Text = "Ping başlatılamadı: " + ex.Message;
             }
@@ -1165,6 +1167,7 @@ namespace EthernetConfigTool
 
         private void OnPingCompleted(object sender, PingCompletedEventArgs e)
         {
+            ((Ping)sender).Dispose();
             if (IsDisposed || !IsHandleCreated) return;
             try
             {
@@ -1195,7 +1198,8 @@ namespace EthernetConfigTool
                     string[] lines = System.IO.File.ReadAllLines(profileFile, Encoding.UTF8);
                     foreach (string line in lines)
                     {
-                        if (line.Trim().Length == 0) continue;
+                        string t = line.Trim();
+                        if (t.Length == 0) continue;
                         // File format: one profile per line, with six tab-separated fields (name,
                         // IP, mask, gateway, DNS 1, DNS 2). The line is split untrimmed, so the
                         // trailing tabs of empty fields still count. Blank lines and lines with
