@@ -513,9 +513,7 @@ namespace EthernetConfigTool
             s.RegIp = RegText(nif.Id, "IPAddress");
             s.RegDns = RegText(nif.Id, "NameServer");
             s.Status = StatusTr(nif.OperationalStatus);
-            string m;
-            GetCurrentConfig(nif, out s.Ip, out m, out s.Gw, out s.Dns);
-            s.Mask = m;
+            GetCurrentConfig(nif, out s.Ip, out s.Mask, out s.Gw, out s.Dns);
             s.Srv = FirstDhcpServer(nif);
             // A lease needs all of these: the flag is on, an address came from DHCP or a server is
             // reported, an IPv4 address exists, and it is not APIPA (169.254.x.x).
