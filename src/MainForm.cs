@@ -1355,7 +1355,7 @@ namespace EthernetConfigTool
             // Calls made after closing starts, or before a handle exists, are silently dropped.
             // The catch covers a handle destroyed in between.
             if (closing || IsDisposed || !IsHandleCreated) return;
-            try { BeginInvoke((Delegate)action); }
+            try { BeginInvoke(action); }
             catch { }
         }
 
