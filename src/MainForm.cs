@@ -860,7 +860,7 @@ namespace EthernetConfigTool
                 DhcpState pre = ReadDhcpState(adId);
                 Log("Onceki durum: " + DescribeState(pre));
 
-                // (0) Statik ayarli adaptorde once varsayilan rota temizlenir
+                // Statik ayarli adaptorde once varsayilan rota temizlenir
                 if (pre.Found && !pre.DhcpOn)
                 {
                     string r0 = RunNetsh("interface ipv4 delete route prefix=0.0.0.0/0 interface=" + an);
